@@ -217,6 +217,7 @@ namespace Proxy.Mono.Common.PrxDataObject
         public abstract byte[] DataFromObject(UInt32 format, Object obj);
 
         public abstract String FormatName(uint format);
+        public abstract Stream GetWriteStreamForFile(string filename);
 
         public int DelayRenderData( uint format, string name, uint aspect, uint tymed, uint sizebytes, int index, bool local)
         {
