@@ -25,7 +25,7 @@ namespace Proxy.Mono.Tests
 
         private void Offer(int format, string name, int lindex, byte[] data)
         {
-            peer_.entries_.Add(new FormatEtc((ushort)format, name, lindex, true) { data_ = data });
+            peer_.entries_.Add(new FormatEtc((ushort)format, name, lindex) { data_ = data });
         }
 
         private async Task<PlatformDataObject> Paste()
