@@ -259,8 +259,7 @@ namespace Proxy.Mono.Common.PrxDataObject
                 if ( crlf != -1) 
                 {
                     int offset = Int32.Parse(str.Substring(startHTMLIndex, crlf - startHTMLIndex));
-                    string tupy = str.Substring(offset);
-                    return Encoding.UTF8.GetBytes(tupy);
+                    return Encoding.UTF8.GetBytes(str.Substring(offset));
                 }
                 return data;
             }
