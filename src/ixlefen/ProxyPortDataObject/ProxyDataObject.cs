@@ -114,8 +114,6 @@ namespace Proxy.Mono.Common.PrxDataObject
 
         public async Task<int> RenderDataViaDataset(FormatEtc fmtetc)
         {
-			int ret = -1;
-			
 			ushort format = fmtetc.format_;
             
             UInt32 	sizeb 	= 0;
@@ -132,8 +130,7 @@ namespace Proxy.Mono.Common.PrxDataObject
             Log.WriteInfo(0x80000000UL, "RenderDataViaDataset: fmt={0}, type={1}, index={2}, size={3}", format, name, lindex, sizeb);
             if (sizeb == 0)
 			{
-				ret = 1;
-				return ret;
+				return 1;
 			}
 			Byte[] data = null;
             if (name != "FileContents")
@@ -145,8 +142,7 @@ namespace Proxy.Mono.Common.PrxDataObject
                 catch (Exception e)
                 {
                     Log.WriteError(0x80000000UL, "RenderDataViaDatase: new byet[{0}] threw exception e", sizeb, e);
-                    ret = e.HResult ;
-                    return ret;
+                    return e.HResult;
                 }
 			}
 			
@@ -201,9 +197,7 @@ namespace Proxy.Mono.Common.PrxDataObject
             if (stream != null)
                 stream.Dispose();
 
-			ret = remotetable.Result;
-			
-			return ret;
+			return remotetable.Result;
 		}
 
         public abstract object FormatValue(FormatEtc fmtetc);
