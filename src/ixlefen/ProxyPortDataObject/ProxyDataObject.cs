@@ -133,7 +133,7 @@ namespace Proxy.Mono.Common.PrxDataObject
 				return 1;
 			}
 			Byte[] data = null;
-            if (name != "FileContents")
+            if (name != ClipboardFormatNames.CFSTR_FILECONTENTS)
             {
                 try
                 {
@@ -165,7 +165,7 @@ namespace Proxy.Mono.Common.PrxDataObject
             
             Stream stream = null;
             TableCB cb ;
-            if (name == PrxDataObject.ClipboardFormatNames.CFSTR_FILECONTENTS)
+            if (name == ClipboardFormatNames.CFSTR_FILECONTENTS)
             {
                 string filename = Encoding.Unicode.GetString(fmtetc.data_, 0, fmtetc.data_.Length);
                 stream = GetWriteStreamForFile (filename);
@@ -333,7 +333,7 @@ namespace Proxy.Mono.Common.PrxDataObject
                 {
                     mask |= (1u << (int)key);
                 }
-                if (key > 0xC000 && Map != null && !Map.ContainsKey(key))
+                if (key > (uint)ClipboardFormat.CF_REGISTERED && Map != null && !Map.ContainsKey(key))
                 {
                     Map.Add(key, f);
                 }
