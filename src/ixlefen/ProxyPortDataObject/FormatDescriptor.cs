@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
-using Proxy.Mono.Common.PrxDataObject;
-using Proxy.Mono.Utility.PrxCom;
-using Proxy.Mono.Utility.PrxLog;
-using Proxy.Mono.Transport.MsgServer;
 
 namespace Proxy.Mono.Common.PrxDataObject
 {
@@ -146,9 +141,7 @@ namespace Proxy.Mono.Common.PrxDataObject
             FileDescriptor file = new FileDescriptor();
             int idx = 0;
             file.dwFlags = BitConverter.ToUInt32(Data, idx); idx += 4;
-            var clsid_arr = new ArraySegment<Byte>(Data, idx, 16);
-            Guid clsid = new Guid(clsid_arr.ToArray());
-            file.clsid = clsid;
+            file.clsid = new Guid(new ArraySegment<Byte>(Data, idx, 16).ToArray());
             idx += 16;
             file.sizel_cx = BitConverter.ToInt32(Data, idx); idx += 4;
             file.sizel_cy = BitConverter.ToInt32(Data, idx); idx += 4;
